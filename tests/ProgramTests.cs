@@ -29,10 +29,10 @@ namespace mx_pcie_ctl.Tests
 
             using (Process process = Process.Start(info))
             {
-                string error = process.StandardError.ReadToEndAsync().Result;
+                var error = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                return output + error;
+                return output + error.Result;
             }
         }
 
