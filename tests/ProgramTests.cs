@@ -69,6 +69,8 @@ namespace mx_pcie_ctl.Tests
         {
             Assert.Equal("Failed to set PCIE slot 9 power status.\n", Run("-i 9 -m 1"));
             Assert.Equal("Failed to set PCIE slot 9 power status.\n", Run("-i 9 -m 1 -t 10"));
+            // Only the reset variant refuses a negative delay, so this shows -t is routed there.
+            Assert.Equal("Failed to set PCIE slot 2 power status.\n", Run("-i 2 -m 1 -t -1"));
             Assert.Equal("", Run("-i 9"));
         }
     }
