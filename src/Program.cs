@@ -81,13 +81,13 @@ namespace mx_pcie_ctl
 
                 // The state is read back after the set so that the printed value is what the
                 // driver now reports, not the value that was requested.
-                state.number = GetPCIESlotStatus(state.index);
+                state.status = GetPCIESlotStatus(state.index);
                 // A negative read result means the query failed. Nothing is printed in that case,
                 // even though the set succeeded.
-                if (state.number < 0)
+                if (state.status < 0)
                     return;
                 Console.WriteLine("PCIE slot {0} power status: {1}",
-                        state.index, state.number);
+                        state.index, state.status);
 
             }
             else
@@ -98,13 +98,13 @@ namespace mx_pcie_ctl
                     return;
                 }
 
-                state.number = GetPCIESlotStatus(state.index);
+                state.status = GetPCIESlotStatus(state.index);
 
-                if (state.number < 0)
+                if (state.status < 0)
                     return;
 
                 Console.WriteLine("PCIE slot {0} power status: {1}",
-                        state.index, state.number);
+                        state.index, state.status);
 
             }          
         }
@@ -114,13 +114,13 @@ namespace mx_pcie_ctl
             Action_Struct state = new Action_Struct();
 
             state.index = (int)opts.PCIESlotIndex;
-            state.number = GetPCIESlotStatus(state.index);
+            state.status = GetPCIESlotStatus(state.index);
             // Only non-negative results are valid states. A failed read exits silently without any
             // message.
-            if (state.number >= 0)
+            if (state.status >= 0)
             {
                 Console.WriteLine(String.Format(@"PCIE slot {0} power status: {1}",
-                        state.index, state.number));
+                        state.index, state.status));
             }     
         }
 
@@ -130,7 +130,7 @@ namespace mx_pcie_ctl
         public struct Action_Struct
         {
             public int index;
-            public int number;
+            public int status;
             public int time;
         }       
     }
