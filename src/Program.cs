@@ -119,8 +119,8 @@ namespace mx_pcie_ctl
             // message.
             if (state.status >= 0)
             {
-                Console.WriteLine(String.Format(@"PCIE slot {0} power status: {1}",
-                        state.index, state.status));
+                Console.WriteLine("PCIE slot {0} power status: {1}",
+                        state.index, state.status);
             }     
         }
 
